@@ -165,7 +165,7 @@ namespace CorpsePit
                     AssignRandomPosition(thing);
 
                     // Random blood effect
-                    if (Rand.Chance(0.7f) && thing.Map != null) // 70% chance to generate blood
+                    if (Rand.Chance(0.7f) && Map != null) // 70% chance to generate blood
                     {
                         int bloodCount = Rand.RangeInclusive(1, 3); // Random 1-3 blood pools
 
@@ -175,9 +175,9 @@ namespace CorpsePit
                             // cell, and land on one of the eight cells around it; InBounds drops
                             // those past the map edge.
                             IntVec3 cell = Position + GenRadial.RadialPattern[Rand.RangeInclusive(1, 8)]; // Random cell near center
-                            if (GenGrid.InBounds(cell, thing.Map))
+                            if (GenGrid.InBounds(cell, Map))
                             {
-                                FilthMaker.TryMakeFilth(cell, thing.Map, ThingDefOf.Filth_Blood, 1);
+                                FilthMaker.TryMakeFilth(cell, Map, ThingDefOf.Filth_Blood, 1);
                             }
                         }
                     }

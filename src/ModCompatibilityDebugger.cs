@@ -77,9 +77,9 @@ namespace CorpsePit
             if (proxyHeatType == null)
                 return false;
 
-            // Scans the def's comp property entries for one whose runtime type equals the type
-            // found above.
-            return thing.def.comps.Any(comp => comp.GetType() == proxyHeatType);
+            // Scans the def's comp property entries for one whose compClass is the type found
+            // above.
+            return thing.def.comps.Any(comp => comp.compClass == proxyHeatType);
         }
 
         public static void LogProxyHeatCompDetails(Thing thing)
@@ -99,7 +99,7 @@ namespace CorpsePit
 
             // Uses the same def-level search as HasProxyHeatComp, then logs each step, so the
             // report shows where the lookup stopped.
-            var proxyHeatComp = thing.def.comps.FirstOrDefault(comp => comp.GetType() == proxyHeatType);
+            var proxyHeatComp = thing.def.comps.FirstOrDefault(comp => comp.compClass == proxyHeatType);
             if (proxyHeatComp == null)
             {
                 Log.Message($"[CorpsePit] ProxyHeat Debug: {thing.Label} does not have ProxyHeat comp");
@@ -113,10 +113,10 @@ namespace CorpsePit
             {
                 // Each field is optional. One that is not found logs as blank instead of throwing,
                 // because of the null-conditional reads below.
-                FieldInfo radiusField = proxyHeatType.GetField("radius", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo tempOutcomeField = proxyHeatType.GetField("tempOutcome", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo maxTempField = proxyHeatType.GetField("maxTemperature", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo smeltRadiusField = proxyHeatType.GetField("smeltSnowRadius", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo radiusField = proxyHeatComp.GetType().GetField("radius", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo tempOutcomeField = proxyHeatComp.GetType().GetField("tempOutcome", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo maxTempField = proxyHeatComp.GetType().GetField("maxTemperature", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo smeltRadiusField = proxyHeatComp.GetType().GetField("smeltSnowRadius", BindingFlags.Public | BindingFlags.Instance);
                 
                 object radius = radiusField?.GetValue(proxyHeatComp);
                 object tempOutcome = tempOutcomeField?.GetValue(proxyHeatComp);
