@@ -2,6 +2,7 @@
 // map, then reads the player's commands from standard input, one a line, and prints what each
 // does, with what the game logged, played, drew or showed meanwhile (lines behind "|").
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CorpsePit;
@@ -86,7 +87,7 @@ void Run(string command, string[] words, string rest, Building_CorpsePit pit)
             break;
         case "remove":
             ITab_ContentsBase contents = ContentsTab(pit);
-            if (!(contents.container.OfType<Corpse>().FirstOrDefault(c => c.InnerPawn.Label == rest) is Corpse removed)) Console.WriteLine($"no corpse of {rest} in the tab");
+            if (!(CorpseOf(rest, contents.container) is Corpse removed)) Console.WriteLine($"no corpse of {rest} in the tab");
             else
             {
                 contents.OnDropThing(removed);
@@ -95,7 +96,7 @@ void Run(string command, string[] words, string rest, Building_CorpsePit pit)
             break;
         case "eject":
             if (rest == "all") pit.EjectContents();
-            else if (pit.GetDirectlyHeldThings().OfType<Corpse>().FirstOrDefault(c => c.InnerPawn.Label == rest) is Corpse ejected) pit.EjectCorpse(ejected);
+            else if (CorpseOf(rest, pit.GetDirectlyHeldThings()) is Corpse ejected) pit.EjectCorpse(ejected);
             else Console.WriteLine($"no corpse of {rest} in the pit");
             Console.WriteLine($"the pit holds {pit.GetCorpseCount()} corpses");
             break;
@@ -143,6 +144,8 @@ Pawn NewPawn(string name)
     pawn.Name = name;
     return pawn;
 }
+
+Corpse CorpseOf(string name, IEnumerable<Thing> things) => things.OfType<Corpse>().FirstOrDefault(c => c.InnerPawn.Label == name);
 
 IntVec3 Cell(string[] words) => new IntVec3(int.Parse(words[1]), 0, int.Parse(words[2]));
 
