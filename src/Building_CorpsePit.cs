@@ -81,8 +81,6 @@ namespace CorpsePit
             // Cached here because MaxCorpseCapacity, Accepts and GetInspectString all read it.
             compCorpsePit = GetComp<CompCorpsePit>();
 
-            Corpse.allowDestroyNonDestroyable = true;
-
             // Log version information
             LogVersionInfo();
 
@@ -603,7 +601,9 @@ namespace CorpsePit
                 corpsePositions.Remove(corpse);
                 corpseRotations.Remove(corpse);
 
+                Corpse.allowDestroyNonDestroyable = true;
                 corpse.Destroy(DestroyMode.Vanish);
+                Corpse.allowDestroyNonDestroyable = false;
             }
         }
 

@@ -97,6 +97,10 @@ namespace CorpsePit
                         // Récupérer le champ disabled
                         if (propsObject != null)
                         {
+                            // The def's props object is shared by every pit of the def, so this
+                            // comp gets its own copy before its disabled flag is switched.
+                            propsObject = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(propsObject, null);
+                            ((ThingComp)proxyHeatComp).props = (CompProperties)propsObject;
                             Type propsType = propsObject.GetType();
                             propsDisabledField = propsType.GetField("disabled", BindingFlags.Public | BindingFlags.Instance);
                         }

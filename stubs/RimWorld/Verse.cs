@@ -70,6 +70,7 @@ public class ThingDef : Def
     public List<CompProperties> comps = new List<CompProperties>();
     public List<Type> inspectorTabs = new List<Type>();
     public List<string> thingCategories = new List<string>();
+    public bool destroyable = true;
 
     public bool IsCorpse => typeof(Corpse).IsAssignableFrom(thingClass);
 }
@@ -134,6 +135,8 @@ public class ThingComp
 
 public class Thing : IExposable, ILoadReferenceable
 {
+    /// <summary>Lets Destroy remove things whose def is not destroyable while it is set.</summary>
+    public static bool allowDestroyNonDestroyable;
     public ThingDef def;
     public int thingIDNumber;
     public IntVec3 Position;
@@ -170,6 +173,7 @@ public class Thing : IExposable, ILoadReferenceable
     public virtual void Destroy(DestroyMode mode = DestroyMode.Vanish)
     {
         if (Destroyed) return;
+        if (!def.destroyable && !allowDestroyNonDestroyable) { Log.Error($"Tried to destroy non-destroyable {Label}"); return; }
         if (Spawned) DeSpawn(mode);
         holdingOwner?.Remove(this);
         Destroyed = true;
@@ -321,8 +325,6 @@ public class Pawn_RotationTracker
 
 public class Corpse : ThingWithComps
 {
-    /// <summary>Set by the mod; this stand-in destroys every thing alike.</summary>
-    public static bool allowDestroyNonDestroyable;
     public Pawn InnerPawn;
 
     public override string Label => "corpse of " + InnerPawn?.Label;

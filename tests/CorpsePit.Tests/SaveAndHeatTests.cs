@@ -44,13 +44,16 @@ public class SaveAndHeatTests
     }
 
     [Fact]
-    public void TheHeatModsCompIsOnOnlyWhileThePitBurns()
+    public void TheHeatModsCompIsOnOnlyWhileItsOwnPitBurns()
     {
         Game.Start(heatMod: true);
         var pit = Game.Pit(1);
         ThingComp heat = pit.AllComps.Single(c => c.GetType().FullName == "ProxyHeat.CompTemperatureSource");
         Assert.Equal("heat off", heat.CompInspectStringExtra());
         pit.StartBurningJob();
+        Assert.Equal("heat on: 30 degrees over 29 cells", heat.CompInspectStringExtra());
+        var unlit = (ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(pit.def), new IntVec3(30, 0, 30), Find.CurrentMap);
+        Assert.Equal("heat off", unlit.AllComps.Single(c => c.GetType() == heat.GetType()).CompInspectStringExtra());
         Assert.Equal("heat on: 30 degrees over 29 cells", heat.CompInspectStringExtra());
         Game.Tick(2500);
         Assert.Equal("heat off", heat.CompInspectStringExtra());

@@ -35,6 +35,9 @@ public class StorageTests
         Assert.True(pit.GetStoreSettings().AllowedToAccept(Game.Corpse("Ann")));
         Assert.Equal(new[] { typeof(CompCorpsePit), typeof(CompCorpsePitFireOverlay), typeof(CompCorpsePitGlower) }, pit.AllComps.Select(c => c.GetType()));
         Assert.Equal(new[] { "[CorpsePit] Loading CORPSEPIT mod v1.6 configuration" }, Log.Lines);
+        Thing rock = GenSpawn.Spawn(ThingMaker.MakeThing(new ThingDef { defName = "Rock", destroyable = false }), new IntVec3(5, 0, 5), Find.CurrentMap);
+        rock.Destroy();
+        Assert.False(rock.Destroyed);
     }
 
     [Fact]

@@ -32,5 +32,5 @@ public class CompTemperatureSource : ThingComp
     }
 
     public override string CompInspectStringExtra() =>
-        affectedCells.Count > 0 ? $"heat on: {Props.tempOutcome} degrees over {affectedCells.Count} cells" : "heat off";
+        active && !Props.disabled && affectedCells.Count > 0 ? $"heat on: {Props.tempOutcome} degrees over {affectedCells.Count} cells" : "heat off";
 }
