@@ -21,7 +21,7 @@ namespace CorpsePit
         /// Fully qualified name of the heat mod's props class. It is used only when the comp class
         /// cannot be found directly.
         /// </summary>
-        private const string PROXY_HEAT_COMP_TYPE = "ProxyHeat.CompProperties_TemperatureSource";
+        private const string PROXY_HEAT_COMP_PROPS_TYPE = "ProxyHeat.CompProperties_TemperatureSource";
         
         public static bool IsProxyHeatModLoaded()
         {
@@ -42,7 +42,7 @@ namespace CorpsePit
                 }
                 
                 // Si on ne trouve pas directement, essayer d'extraire depuis compClass
-                Type compPropsType = GenTypes.GetTypeInAnyAssembly(PROXY_HEAT_COMP_TYPE);
+                Type compPropsType = GenTypes.GetTypeInAnyAssembly(PROXY_HEAT_COMP_PROPS_TYPE);
                 if (compPropsType != null)
                 {
                     FieldInfo compClassField = compPropsType.GetField("compClass", BindingFlags.Public | BindingFlags.Instance);
@@ -79,7 +79,7 @@ namespace CorpsePit
 
             // Scans the def's comp property entries for one whose compClass is the type found
             // above.
-            return thing.def.comps.Any(comp => comp.compClass == proxyHeatType);
+            return thing.def.comps.Any(props => props.compClass == proxyHeatType);
         }
 
         public static void LogProxyHeatCompDetails(Thing thing)
@@ -99,8 +99,8 @@ namespace CorpsePit
 
             // Uses the same def-level search as HasProxyHeatComp, then logs each step, so the
             // report shows where the lookup stopped.
-            var proxyHeatComp = thing.def.comps.FirstOrDefault(comp => comp.compClass == proxyHeatType);
-            if (proxyHeatComp == null)
+            var proxyHeatProps = thing.def.comps.FirstOrDefault(props => props.compClass == proxyHeatType);
+            if (proxyHeatProps == null)
             {
                 Log.Message($"[CorpsePit] ProxyHeat Debug: {thing.Label} does not have ProxyHeat comp");
                 return;
@@ -113,15 +113,15 @@ namespace CorpsePit
             {
                 // Each field is optional. One that is not found logs as blank instead of throwing,
                 // because of the null-conditional reads below.
-                FieldInfo radiusField = proxyHeatComp.GetType().GetField("radius", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo tempOutcomeField = proxyHeatComp.GetType().GetField("tempOutcome", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo maxTempField = proxyHeatComp.GetType().GetField("maxTemperature", BindingFlags.Public | BindingFlags.Instance);
-                FieldInfo smeltRadiusField = proxyHeatComp.GetType().GetField("smeltSnowRadius", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo radiusField = proxyHeatProps.GetType().GetField("radius", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo tempOutcomeField = proxyHeatProps.GetType().GetField("tempOutcome", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo maxTempField = proxyHeatProps.GetType().GetField("maxTemperature", BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo smeltRadiusField = proxyHeatProps.GetType().GetField("smeltSnowRadius", BindingFlags.Public | BindingFlags.Instance);
                 
-                object radius = radiusField?.GetValue(proxyHeatComp);
-                object tempOutcome = tempOutcomeField?.GetValue(proxyHeatComp);
-                object maxTemp = maxTempField?.GetValue(proxyHeatComp);
-                object smeltRadius = smeltRadiusField?.GetValue(proxyHeatComp);
+                object radius = radiusField?.GetValue(proxyHeatProps);
+                object tempOutcome = tempOutcomeField?.GetValue(proxyHeatProps);
+                object maxTemp = maxTempField?.GetValue(proxyHeatProps);
+                object smeltRadius = smeltRadiusField?.GetValue(proxyHeatProps);
                 
                 // Values are printed through their default string conversion.
                 Log.Message($"[CorpsePit] ProxyHeat Config - Radius: {radius}, TempOutcome: {tempOutcome}, MaxTemp: {maxTemp}, SmeltRadius: {smeltRadius}");
