@@ -84,8 +84,7 @@ public abstract class Building_CorpseCasketMass : Building_CasketMass, IHaulDest
         // inside leaves 3.
         if (thingDef.category == ThingCategory.Pawn || thingDef.IsCorpse)
         {
-            int currentCorpses = GetCorpseCount();
-            return MaxCorpseCapacity - currentCorpses;
+            return MaxCorpseCapacity - GetCorpseCount();
         }
         // Other items cannot be accepted
         return 0;

@@ -143,8 +143,7 @@ namespace CorpsePit
             float offsetX = Mathf.Cos(angle) * maxX * radius;
             float offsetZ = Mathf.Sin(angle) * maxZ * radius;
 
-            Vector3 pos = new Vector3(offsetX, 0f, offsetZ);
-            corpsePositions[thing] = pos;
+            corpsePositions[thing] = new Vector3(offsetX, 0f, offsetZ);
 
             // Random rotation for more natural appearance
             corpseRotations[thing] = Rand.Range(-45f, 45f);

@@ -101,8 +101,7 @@ namespace CorpsePit
                             // comp gets its own copy before its disabled flag is switched.
                             propsObject = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(propsObject, null);
                             ((ThingComp)proxyHeatComp).props = (CompProperties)propsObject;
-                            Type propsType = propsObject.GetType();
-                            propsDisabledField = propsType.GetField("disabled", BindingFlags.Public | BindingFlags.Instance);
+                            propsDisabledField = propsObject.GetType().GetField("disabled", BindingFlags.Public | BindingFlags.Instance);
                         }
                     }
                 }

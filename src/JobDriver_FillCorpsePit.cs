@@ -63,8 +63,7 @@ namespace CorpsePit
             {
                 initAction = delegate
                 {
-                    Thing primaryTarget = job.GetTarget(CorpsePitIndex).Thing;
-                    Building_CorpsePit corpsePit = primaryTarget as Building_CorpsePit;
+                    Building_CorpsePit corpsePit = job.GetTarget(CorpsePitIndex).Thing as Building_CorpsePit;
 
                     // The pit can be destroyed during the work, so FillInJob runs only on a pit
                     // that still exists.

@@ -63,8 +63,7 @@ namespace CorpsePit
             {
                 initAction = delegate
                 {
-                    Thing primaryTarget = job.GetTarget(CorpsePitIndex).Thing;
-                    Building_CorpsePit corpsePit = primaryTarget as Building_CorpsePit;
+                    Building_CorpsePit corpsePit = job.GetTarget(CorpsePitIndex).Thing as Building_CorpsePit;
 
                     // Only a Building_CorpsePit target is lit; any other thing in slot A is
                     // ignored.

@@ -51,8 +51,7 @@ namespace CorpsePit
                         // A throwaway props instance is created so the compClass its constructor
                         // assigns can be read. If that field is unset, the method returns null.
                         object tempInstance = Activator.CreateInstance(compPropsType);
-                        Type compClassType = (Type)compClassField.GetValue(tempInstance);
-                        return compClassType;
+                        return (Type)compClassField.GetValue(tempInstance);
                     }
                 }
                 
