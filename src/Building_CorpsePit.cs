@@ -172,7 +172,7 @@ namespace CorpsePit
                             // cell, and land on one of the eight cells around it; InBounds drops
                             // those past the map edge.
                             IntVec3 cell = Position + GenRadial.RadialPattern[Rand.RangeInclusive(1, 8)]; // Random cell near center
-                            if (GenGrid.InBounds(cell, Map))
+                            if (cell.InBounds(Map))
                             {
                                 FilthMaker.TryMakeFilth(cell, Map, ThingDefOf.Filth_Blood, 1);
                             }
