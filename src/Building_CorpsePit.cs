@@ -57,7 +57,7 @@ namespace CorpsePit
         /// CompleteBurning or DeSpawn ends it.
         /// </summary>
         private Sustainer fireSustainer;
-        private static readonly Vector3 CorpseDrawOffset = new Vector3(0, 0, 0.3f); // Draw corpses 0.3 units below
+        private static readonly Vector3 CorpseDrawOffset = new Vector3(0, 0, 0.3f); // Draw corpses 0.3 units north (up on screen)
 
         private CompCorpsePit compCorpsePit;
 
